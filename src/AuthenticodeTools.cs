@@ -120,6 +120,43 @@ namespace Ixvera.Stushd.InstallService.src
     }
 	
     /// <summary>
+    /// Fields in Win32's order. The constructor copies the file info to unmanaged memory for
+    /// pFile and asks for a file check with no UI, no revocation check and no state.
+    /// </summary>
+    internal struct WINTRUST_DATA
+    {
+        public uint                 cbStruct;
+        public IntPtr               pPolicyCallbackData;
+        public IntPtr               pSIPClientData;
+        public UiChoice             dwUIChoice;
+        public RevocationCheckFlags fdwRevocationChecks;
+        public UnionChoice          dwUnionChoice;
+        public IntPtr               pFile;
+        public StateAction          dwStateAction;
+        public IntPtr               hWVTStateData;
+        public IntPtr               pwszURLReference;
+        public TrustProviderFlags   dwProvFlags;
+        public UIContext            dwUIContext;
+
+        public WINTRUST_DATA(WINTRUST_FILE_INFO fileInfo)
+        {
+            cbStruct            = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
+            pFile               = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            pPolicyCallbackData = IntPtr.Zero;
+            pSIPClientData      = IntPtr.Zero;
+            dwUIChoice          = UiChoice.NoUI;
+            fdwRevocationChecks = RevocationCheckFlags.None;
+            dwUnionChoice       = UnionChoice.File;
+            dwStateAction       = StateAction.Ignore;
+            hWVTStateData       = IntPtr.Zero;
+            pwszURLReference    = IntPtr.Zero;
+            dwProvFlags         = TrustProviderFlags.RevocationCheckNone;
+            dwUIContext         = UIContext.Execute;
+        }
+    }
+	
+    /// <summary>
     /// Owns one unmanaged block and frees it with the method it was allocated with; the finalizer
     /// frees it if Dispose is never called.
     /// </summary>
