@@ -7,7 +7,7 @@ namespace Ixvera.Stushd.InstallService
 
     public class DeviceSynchronisation
     {
-        private const string MMasterIpAddress = "203.0.113.66";
+        private static readonly string MMasterIpAddress = PRISMAsyncEnvironment.MasterIpAddress;
         private const string MUpgradeUser = "UPG_USER";
         private const int MLogPingFailureTime = 10000;
         private const int MLogShareFailureTime = 10000;

@@ -18,7 +18,7 @@ namespace Ixvera.Stushd.InstallService
         /// </summary>
         private const String MUpgradeUser = "UPG_USER";
 
-        private const String MRemoteFeedbackDir = "\\\\203.0.113.10\\G\\";
+        private static readonly String MRemoteFeedbackDir = "\\\\" + PRISMAsyncEnvironment.RuStatusIpAddress + "\\G\\";
         private const String MLocalFeedbackDir = "c:\\ixvera\\repro\\log\\";
         private const String MRuStatusDir = "ruStatus";
         private const String MMasterSyncFile = "masterSyncWithRu.trc";

@@ -12,7 +12,7 @@ namespace Ixvera.Stushd.InstallService
     public class RuUpgrade
     {
 
-        private const string MMasterHansiPlastDrive = @"\\203.0.113.66\U\";
+        private static readonly string MMasterHansiPlastDrive = @"\\" + PRISMAsyncEnvironment.MasterIpAddress + @"\U\";
         private const string MUpgradeUser = "UPG_USER";
         private const string MDataPartitionDriveLetter = @"U:\";
 
