@@ -1,0 +1,32 @@
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Ixvera.Stushd.InstallService.Tests
+{
+    public class DeviceSynchronisationTests : FreshDirectory
+    {
+        private readonly DeviceSynchronisation _sync = new DeviceSynchronisation();
+
+        [Fact]
+        public void ReachesTheMasterAndWaitsForItsUpgradeShare()
+        {
+            Assert.True(_sync.Wait4Ping2Master(5000, 100));
+
+            Task<bool> wait = Task.Run(() => _sync.Wait4UpgradeShare());
+            Assert.False(wait.Wait(300));
+            Directory.CreateDirectory(@"\\127.0.0.1\U");
+            Assert.True(wait.Wait(5000));
+            Assert.True(wait.Result);
+        }
+
+        [Fact]
+        public void WaitForFileExistSeesAFileAppearAndTimesOutOnAMissingOne()
+        {
+            Task.Delay(300).ContinueWith(t => WriteFile(@"D:\temp\ready.trc"));
+            Assert.True(_sync.WaitForFileExist(@"D:\temp\ready.trc", 5000, 50));
+
+            Assert.False(_sync.WaitForFileExist(@"D:\temp\never.trc", 300, 50));
+        }
+    }
+}
