@@ -6,7 +6,13 @@ namespace Ixvera.Stushd.InstallService.Tests
 {
     public class DeviceSynchronisationTests : FreshDirectory
     {
-        private readonly DeviceSynchronisation _sync = new DeviceSynchronisation();
+        private readonly DeviceSynchronisation _sync;
+
+        public DeviceSynchronisationTests()
+        {
+            // Made after the base constructor has pointed the master at this machine.
+            _sync = new DeviceSynchronisation();
+        }
 
         [Fact]
         public void ReachesTheMasterAndWaitsForItsUpgradeShare()

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace Ixvera.Stushd.InstallService.Tests
@@ -44,12 +45,12 @@ namespace Ixvera.Stushd.InstallService.Tests
             WriteFile(StatusDir + "4_#_ru7_@_VRupgrade.trc");
             WriteFile(StatusDir + "5_#_ru8_@_LPdowngrade.trc");
 
-            string ruIdent;
-            Assert.True(client.Started.TryTake(out ruIdent, 5000));
-            Assert.Equal("ru7", ruIdent);
-            Assert.True(client.Started.TryTake(out ruIdent, 5000));
-            Assert.Equal("ru8", ruIdent);
-            Assert.False(client.Started.TryTake(out ruIdent, 300));
+            // Events are raised on several threads, so their order is not fixed.
+            string first, second, third;
+            Assert.True(client.Started.TryTake(out first, 5000));
+            Assert.True(client.Started.TryTake(out second, 5000));
+            Assert.Equal(new[] { "ru7", "ru8" }, new[] { first, second }.OrderBy(ident => ident));
+            Assert.False(client.Started.TryTake(out third, 300));
         }
     }
 }
