@@ -168,7 +168,9 @@ namespace Ixvera.Stushd.InstallService
         /// </summary>
         private static bool IsInsideFolder(string baseDir, string entryName)
         {
-            string basePath = Path.GetFullPath(baseDir);
+            // The "." segment makes Mono (MONO_IOMAP) canonicalise the base as it does the target;
+            // on Windows T:\. is T:\.
+            string basePath = Path.GetFullPath(Path.Combine(baseDir, "."));
             if (!basePath.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
             {
                 basePath += Path.DirectorySeparatorChar;

@@ -37,7 +37,8 @@ namespace Ixvera.Stushd.InstallService.Tests
 
         protected static void WriteFile(string path, string text = "")
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            // Mono's GetDirectoryName gives \\host/share for a share, which GetFullPath refuses.
+            Directory.CreateDirectory(path.Substring(0, path.LastIndexOf('\\')));
             File.WriteAllText(path, text);
         }
 

@@ -60,6 +60,8 @@ namespace Ixvera.Stushd.InstallService.Tests
             Run("openssl", $"req -newkey rsa:2048 -nodes -subj \"{subject}\" -keyout {leaf}.key -out {leaf}.csr");
             Run("openssl", $"x509 -req -days 3650 -in {leaf}.csr -CA {root}.pem -CAkey {root}.key -CAcreateserial -out {leaf}.pem");
             Run("osslsigncode", $"sign -certs {leaf}.pem -key {leaf}.key -in installer.exe -out {leaf}.exe");
+            // Windows runs any .exe; Mono only one with the run bit.
+            Run("chmod", $"+x {leaf}.exe");
             return Path.Combine(_dir, leaf + ".exe");
         }
 
