@@ -15,15 +15,16 @@ namespace Ixvera.Stushd.InstallService.Tests
         }
 
         [Fact]
-        public void ReachesTheMasterAndWaitsForItsUpgradeShare()
+        public async Task ReachesTheMasterAndWaitsForItsUpgradeShare()
         {
             Assert.True(_sync.Wait4Ping2Master(5000, 100));
 
             Task<bool> wait = Task.Run(() => _sync.Wait4UpgradeShare());
-            Assert.False(wait.Wait(300));
+            await Task.Delay(300);
+            Assert.False(wait.IsCompleted);
             Directory.CreateDirectory(@"\\127.0.0.1\U");
-            Assert.True(wait.Wait(5000));
-            Assert.True(wait.Result);
+            Assert.Same(wait, await Task.WhenAny(wait, Task.Delay(5000)));
+            Assert.True(await wait);
         }
 
         [Fact]
