@@ -120,50 +120,47 @@ static void make_parents(char *path)
     }
 }
 
-int open(const char *path, int flags, ...)
-{
-    REAL(open);
-    char buf[PATH_MAX];
-    va_list args;
-    mode_t mode;
-    va_start(args, flags);
-    mode = va_arg(args, mode_t);
-    va_end(args);
-    return real_open(map(path, buf), flags, mode);
-}
+/* A wrapper that hands the mapped path (or paths) on to libc's own function. */
+#define WRAP(type, name, params, args) \
+    type name params \
+    { \
+        REAL(name); \
+        char buf[PATH_MAX], to_buf[PATH_MAX]; \
+        (void)to_buf; \
+        return real_##name args; \
+    }
 
-int open64(const char *path, int flags, ...)
-{
-    REAL(open64);
-    char buf[PATH_MAX];
-    va_list args;
-    mode_t mode;
-    va_start(args, flags);
-    mode = va_arg(args, mode_t);
-    va_end(args);
-    return real_open64(map(path, buf), flags, mode);
-}
+/* open and open64 take a mode only with O_CREAT or O_TMPFILE; reading it anyway is harmless. */
+#define WRAP_OPEN(name) \
+    int name(const char *path, int flags, ...) \
+    { \
+        REAL(name); \
+        char buf[PATH_MAX]; \
+        va_list args; \
+        mode_t mode; \
+        va_start(args, flags); \
+        mode = va_arg(args, mode_t); \
+        va_end(args); \
+        return real_##name(map(path, buf), flags, mode); \
+    }
 
-FILE *fopen(const char *path, const char *mode)
-{
-    REAL(fopen);
-    char buf[PATH_MAX];
-    return real_fopen(map(path, buf), mode);
-}
-
-int stat(const char *path, struct stat *st)
-{
-    REAL(stat);
-    char buf[PATH_MAX];
-    return real_stat(map(path, buf), st);
-}
-
-int lstat(const char *path, struct stat *st)
-{
-    REAL(lstat);
-    char buf[PATH_MAX];
-    return real_lstat(map(path, buf), st);
-}
+WRAP_OPEN(open)
+WRAP_OPEN(open64)
+WRAP(FILE *, fopen, (const char *path, const char *mode), (map(path, buf), mode))
+WRAP(int, stat, (const char *path, struct stat *st), (map(path, buf), st))
+WRAP(int, lstat, (const char *path, struct stat *st), (map(path, buf), st))
+WRAP(int, rmdir, (const char *path), (map(path, buf)))
+WRAP(int, unlink, (const char *path), (map(path, buf)))
+WRAP(int, rename, (const char *from, const char *to), (map(from, buf), map(to, to_buf)))
+WRAP(int, link, (const char *from, const char *to), (map(from, buf), map(to, to_buf)))
+WRAP(DIR *, opendir, (const char *path), (map(path, buf)))
+WRAP(int, access, (const char *path, int mode), (map(path, buf), mode))
+WRAP(int, chmod, (const char *path, mode_t mode), (map(path, buf), mode))
+WRAP(int, utime, (const char *path, const struct utimbuf *times), (map(path, buf), times))
+WRAP(int, utimes, (const char *path, const struct timeval times[2]), (map(path, buf), times))
+WRAP(char *, realpath, (const char *path, char *resolved), (map(path, buf), resolved))
+WRAP(ssize_t, readlink, (const char *path, char *target, size_t size), (map(path, buf), target, size))
+WRAP(int, inotify_add_watch, (int fd, const char *path, uint32_t mask), (fd, map(path, buf), mask))
 
 int mkdir(const char *path, mode_t mode)
 {
@@ -173,88 +170,4 @@ int mkdir(const char *path, mode_t mode)
     if (mapped == buf)
         make_parents(buf);
     return real_mkdir(mapped, mode);
-}
-
-int rmdir(const char *path)
-{
-    REAL(rmdir);
-    char buf[PATH_MAX];
-    return real_rmdir(map(path, buf));
-}
-
-int unlink(const char *path)
-{
-    REAL(unlink);
-    char buf[PATH_MAX];
-    return real_unlink(map(path, buf));
-}
-
-int rename(const char *from, const char *to)
-{
-    REAL(rename);
-    char from_buf[PATH_MAX], to_buf[PATH_MAX];
-    return real_rename(map(from, from_buf), map(to, to_buf));
-}
-
-int link(const char *from, const char *to)
-{
-    REAL(link);
-    char from_buf[PATH_MAX], to_buf[PATH_MAX];
-    return real_link(map(from, from_buf), map(to, to_buf));
-}
-
-DIR *opendir(const char *path)
-{
-    REAL(opendir);
-    char buf[PATH_MAX];
-    return real_opendir(map(path, buf));
-}
-
-int access(const char *path, int mode)
-{
-    REAL(access);
-    char buf[PATH_MAX];
-    return real_access(map(path, buf), mode);
-}
-
-int chmod(const char *path, mode_t mode)
-{
-    REAL(chmod);
-    char buf[PATH_MAX];
-    return real_chmod(map(path, buf), mode);
-}
-
-int utime(const char *path, const struct utimbuf *times)
-{
-    REAL(utime);
-    char buf[PATH_MAX];
-    return real_utime(map(path, buf), times);
-}
-
-int utimes(const char *path, const struct timeval times[2])
-{
-    REAL(utimes);
-    char buf[PATH_MAX];
-    return real_utimes(map(path, buf), times);
-}
-
-char *realpath(const char *path, char *resolved)
-{
-    REAL(realpath);
-    char buf[PATH_MAX];
-    return real_realpath(map(path, buf), resolved);
-}
-
-ssize_t readlink(const char *path, char *target, size_t size)
-{
-    REAL(readlink);
-    char buf[PATH_MAX];
-    return real_readlink(map(path, buf), target, size);
-}
-
-int inotify_add_watch(int fd, const char *path, uint32_t mask)
-{
-    REAL(inotify_add_watch);
-    char buf[PATH_MAX];
-    return real_inotify_add_watch(fd, map(path, buf), mask);
 }
