@@ -69,7 +69,7 @@ static int match_case(char *buf, char *name)
     if (!dir)
         return 0;
     while ((entry = readdir(dir)) != NULL) {
-        if (strcasecmp(entry->d_name, name) == 0 && strlen(entry->d_name) == strlen(name)) {
+        if (strcasecmp(entry->d_name, name) == 0) {
             memcpy(name, entry->d_name, strlen(name));
             found = 1;
             break;
