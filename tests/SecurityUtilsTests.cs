@@ -24,6 +24,12 @@ namespace Ixvera.Stushd.InstallService.Tests
         }
 
         [Fact]
+        public void RefusesAnIxveraSignedFileChangedAfterSigning()
+        {
+            Assert.False(SecurityUtils.ValidateCertificate(_files.IxveraSignedChanged));
+        }
+
+        [Fact]
         public void RefusesAnotherSubjectUnderTheTrustedRoot()
         {
             Assert.False(SecurityUtils.ValidateCertificate(_files.OtherSigned));

@@ -9,11 +9,12 @@ namespace Ixvera.Stushd.InstallService.Tests
     /// Test data made with openssl, mcs and osslsigncode: a small managed installer that writes
     /// its arguments to installer.log in its working directory, unsigned and signed by an "Ixvera
     /// Technologies" leaf and by an "Other Company" leaf under a root that is trusted (in the
-    /// CurrentUser root store while the fixture lives), and by a leaf under an untrusted root.
+    /// CurrentUser root store while the fixture lives), and by a leaf under an untrusted root;
+    /// and the Ixvera-signed one with a byte of its code changed after signing.
     /// </summary>
     public sealed class SignedFiles : IDisposable
     {
-        public readonly string Unsigned, IxveraSigned, OtherSigned, UntrustedSigned;
+        public readonly string Unsigned, IxveraSigned, IxveraSignedChanged, OtherSigned, UntrustedSigned;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "signedfiles-" + Guid.NewGuid().ToString("N"));
         private readonly X509Certificate2 _root;
 
@@ -25,6 +26,11 @@ namespace Ixvera.Stushd.InstallService.Tests
             Unsigned = Path.Combine(_dir, "installer.exe");
             Run("mcs", "-out:installer.exe installer.cs");
             IxveraSigned = Sign("root", "/CN=Ixvera Technologies/O=Ixvera Technologies");
+            // mcs writes Main's IL at 0x258; its first opcode (ldstr) follows the one-byte header.
+            byte[] changed = File.ReadAllBytes(IxveraSigned);
+            changed[0x259] ^= 0xff;
+            IxveraSignedChanged = Path.Combine(_dir, "changed.exe");
+            File.WriteAllBytes(IxveraSignedChanged, changed);
             OtherSigned = Sign("root", "/CN=Other Company");
             UntrustedSigned = Sign("untrusted", "/CN=Ixvera Technologies");
             _root = new X509Certificate2(Path.Combine(_dir, "root.pem"));
