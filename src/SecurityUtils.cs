@@ -23,22 +23,17 @@ namespace Ixvera.Stushd.InstallService
                 X509Certificate certificate = X509Certificate.CreateFromSignedFile(file);
                 X509Certificate2 certificate2 = new X509Certificate2(certificate);
                 X509Chain chain = new X509Chain();
-                if (msPatch)
-                    chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
                 chain.ChainPolicy.VerificationFlags |= X509VerificationFlags.IgnoreNotTimeValid;
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 certificateStatus = chain.Build(certificate2);
                 if (certificateStatus)
                 {
-                    if (!msPatch)
+                    certificateStatus = certificate2.Subject.ToUpper(CultureInfo.InvariantCulture).Contains(msPatch ? "MICROSOFT CORPORATION" : "IXVERA TECHNOLOGIES");
+                    if (certificateStatus)
                     {
-                        certificateStatus = certificate2.Subject.ToUpper(CultureInfo.InvariantCulture).Contains("IXVERA TECHNOLOGIES");
-                        if (certificateStatus)
-                        {
-                            Ixvera.Proglibs.Dus.Dus.Trace1("Certificate is Ixvera and valid, now check signature");
-                            certificateStatus = AuthenticodeTools.IsTrusted(file);
-                            Ixvera.Proglibs.Dus.Dus.Trace1("Digital signature status: " + certificateStatus);
-                        }
+                        Ixvera.Proglibs.Dus.Dus.Trace1("Certificate is " + (msPatch ? "Microsoft" : "Ixvera") + " and valid, now check signature");
+                        certificateStatus = AuthenticodeTools.IsTrusted(file);
+                        Ixvera.Proglibs.Dus.Dus.Trace1("Digital signature status: " + certificateStatus);
                     }
                 }
                 else

@@ -36,10 +36,18 @@ namespace Ixvera.Stushd.InstallService.Tests
         }
 
         [Fact]
-        public void UntrustedRootIsRefusedExceptForAMicrosoftPatch()
+        public void UntrustedRootIsRefusedAlsoForAMicrosoftPatch()
         {
             Assert.False(SecurityUtils.ValidateCertificate(_files.UntrustedSigned));
-            Assert.True(SecurityUtils.ValidateCertificate(_files.UntrustedSigned, true));
+            Assert.False(SecurityUtils.ValidateCertificate(_files.UntrustedMicrosoftSigned, true));
+        }
+
+        [Fact]
+        public void MicrosoftPatchMustBeSignedByMicrosoftAndUnchanged()
+        {
+            Assert.True(SecurityUtils.ValidateCertificate(_files.MicrosoftSigned, true));
+            Assert.False(SecurityUtils.ValidateCertificate(_files.IxveraSigned, true));
+            Assert.False(SecurityUtils.ValidateCertificate(_files.MicrosoftSignedChanged, true));
         }
     }
 }

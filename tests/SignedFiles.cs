@@ -8,13 +8,15 @@ namespace Ixvera.Stushd.InstallService.Tests
     /// <summary>
     /// Test data made with openssl, mcs and osslsigncode: a small managed installer that writes
     /// its arguments to installer.log in its working directory, unsigned and signed by an "Ixvera
-    /// Technologies" leaf and by an "Other Company" leaf under a root that is trusted (in the
-    /// CurrentUser root store while the fixture lives), and by a leaf under an untrusted root;
-    /// and the Ixvera-signed one with a byte of its code changed after signing.
+    /// Technologies", an "Other Company" and a "Microsoft Corporation" leaf under a root that is
+    /// trusted (in the CurrentUser root store while the fixture lives), and by an Ixvera and a
+    /// Microsoft leaf under an untrusted root; and the Ixvera- and Microsoft-signed ones with a
+    /// byte of their code changed after signing.
     /// </summary>
     public sealed class SignedFiles : IDisposable
     {
         public readonly string Unsigned, IxveraSigned, IxveraSignedChanged, OtherSigned, UntrustedSigned;
+        public readonly string MicrosoftSigned, MicrosoftSignedChanged, UntrustedMicrosoftSigned;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "signedfiles-" + Guid.NewGuid().ToString("N"));
         private readonly X509Certificate2 _root;
 
@@ -26,13 +28,12 @@ namespace Ixvera.Stushd.InstallService.Tests
             Unsigned = Path.Combine(_dir, "installer.exe");
             Run("mcs", "-out:installer.exe installer.cs");
             IxveraSigned = Sign("root", "/CN=Ixvera Technologies/O=Ixvera Technologies");
-            // mcs writes Main's IL at 0x258; its first opcode (ldstr) follows the one-byte header.
-            byte[] changed = File.ReadAllBytes(IxveraSigned);
-            changed[0x259] ^= 0xff;
-            IxveraSignedChanged = Path.Combine(_dir, "changed.exe");
-            File.WriteAllBytes(IxveraSignedChanged, changed);
+            IxveraSignedChanged = Changed(IxveraSigned);
             OtherSigned = Sign("root", "/CN=Other Company");
+            MicrosoftSigned = Sign("root", "/CN=Microsoft Corporation/O=Microsoft Corporation");
+            MicrosoftSignedChanged = Changed(MicrosoftSigned);
             UntrustedSigned = Sign("untrusted", "/CN=Ixvera Technologies");
+            UntrustedMicrosoftSigned = Sign("untrusted", "/CN=Microsoft Corporation");
             _root = new X509Certificate2(Path.Combine(_dir, "root.pem"));
             Root(store => store.Add(_root));
         }
@@ -69,6 +70,19 @@ namespace Ixvera.Stushd.InstallService.Tests
             // Windows runs any .exe; Mono only one with the run bit.
             Run("chmod", $"+x {leaf}.exe");
             return Path.Combine(_dir, leaf + ".exe");
+        }
+
+        /// <summary>
+        /// A copy of the signed file with a byte of its code changed.
+        /// </summary>
+        private string Changed(string signed)
+        {
+            // mcs writes Main's IL at 0x258; its first opcode (ldstr) follows the one-byte header.
+            byte[] changed = File.ReadAllBytes(signed);
+            changed[0x259] ^= 0xff;
+            string path = Path.Combine(_dir, "changed-" + Path.GetFileName(signed));
+            File.WriteAllBytes(path, changed);
+            return path;
         }
 
         private void Run(string program, string arguments)
