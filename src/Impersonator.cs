@@ -35,9 +35,10 @@ namespace Ixvera.Stushd.InstallService
             }
             catch (Exception e)
             {
-                // Failures go to FatalException and are not rethrown, so the constructor returns
-                // either way.
+                // Failures go to FatalException and are rethrown, so no using block runs under
+                // the wrong identity.
                 Dus.FatalException(e);
+                throw;
             }
         }
        
