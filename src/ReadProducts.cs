@@ -140,28 +140,28 @@ namespace Ixvera.Stushd.InstallService
         }
 
         /// <summary>
-        /// Every public query lands here, so each one reopens and reparses the file. An empty list
-        /// is only logged, and indexing it afterwards throws, so callers see an exception rather
-        /// than a default Product.
+        /// Every public query lands here, so each one reopens and reparses the file. A missing or
+        /// unparsable file or an empty list is logged and answered with a default Product, whose
+        /// fields are null or false.
         /// </summary>
         private Product ReadFirstEntryProductFile()
         {
             Dus.Trace1("ReadFirstEntryProductFile: " + _mUkcInstallPath);
 
-            List<Product> productList = ReadProductFile();
+            List<Product> productList = ReadProductFile() ?? new List<Product>();
             if (!productList.Any())
             {
                 Dus.Trace1("Error No product entry found on: " + _mUkcInstallPath);
             }
-            return productList[0];
+            return productList.FirstOrDefault();
         }
 
         /// <summary>
         /// Scans for Product elements and copies recognised child values into one Product, matching
         /// child names case-insensitively. The inner loop reads on to the end of the document, so
-        /// later Product elements are also handled there, and the struct is not reset between
-        /// entries. At each end tag, the current values are stored if no equal entry is in the list
-        /// yet. Any parse error returns null.
+        /// later Product elements are also handled there, each starting from a new Product. At each
+        /// Product end tag, the current values are stored if no equal entry is in the list yet. Any
+        /// parse error returns null.
         /// </summary>
         private List<Product> DoRead(Stream mystream, bool cdrom, string source)
         {
@@ -197,6 +197,11 @@ namespace Ixvera.Stushd.InstallService
                                             xmlName = (reader.Name).ToLower();
                                             switch (xmlName)
                                             {
+                                                case "product":
+                                                    // Cdrom and Source stay set, so Contains below
+                                                    // still finds an equal earlier entry.
+                                                    product = new Product { Cdrom = cdrom, Source = source };
+                                                    break;
                                                 case "name":
                                                     product.Name = reader.ReadString();
                                                     break;
@@ -229,11 +234,9 @@ namespace Ixvera.Stushd.InstallService
                                                     break;
                                             }
                                         }
-                                        if (nType == XmlNodeType.EndElement && !productList.Contains(product))
+                                        if (nType == XmlNodeType.EndElement && reader.Name.ToLower() == "product" && !productList.Contains(product))
                                         {
-                                            // Cdrom and Source come from the caller, not the file,
-                                            // and stay set on the reused struct for later
-                                            // comparisons.
+                                            // Cdrom and Source come from the caller, not the file.
                                             product.Cdrom = cdrom;
                                             product.Source = source;
                                             productList.Add(product);
@@ -371,8 +374,9 @@ namespace Ixvera.Stushd.InstallService
         /// <summary>
         /// Rebuilds the install file at ukcFilePathDest from the current one, with the RU entry
         /// first. The short name match ignores case, and the last RU entry wins. With no RU entry,
-        /// a default Product with null fields is written first. The result is true whenever no
-        /// exception reaches this method, since write errors are handled inside
+        /// a default Product with null fields is written first. When the current file can't be
+        /// read, the destination is left as it is and the result is false; otherwise it is true
+        /// whenever no exception reaches this method, since write errors are handled inside
         /// CreateXmLfileSequence.
         /// </summary>
         public bool CreateUkcInstallFile(string selectedProductString, string ukcFilePathDest)
@@ -389,11 +393,15 @@ namespace Ixvera.Stushd.InstallService
                 {
                     foreach (Product product in productList)
                     {
-                        if (product.Shortname.ToLower() == "RU".ToLower())
+                        if (product.Shortname?.ToLower() == "RU".ToLower())
                         {
                             selectedProduct = product;
                         }
                     }
+                }
+                else
+                {
+                    return false;
                 }
                 CreateXmLfileSequence(ukcFilePathDest, selectedProduct, productList);
 
