@@ -34,18 +34,20 @@ namespace Ixvera.Stushd.InstallService
             if (File.Exists(checkRestoreFile))
             {
                 Ixvera.Proglibs.Dus.Dus.Trace1("DoRestoreKeepjobsDirsIfRequired: " + checkRestoreFile);
-                DoMoveKeepjobsDir(@"D:\\Wfm\jobs_HansiKeepjobs", @"D:\\Wfm\jobs");
-                DoMoveKeepjobsDir(@"D:\\Wfm\docbox_HansiKeepjobs", @"D:\\Wfm\docbox");
-                DoMoveKeepjobsDir(@"D:\\0_HansiKeepjobs", @"D:\\0");
-                DoMoveKeepjobsDir(@"E:\\PFEDP\pfeq_HansiKeepjobs", @"E:\\PFEDP\pfeq");
-                DoMoveKeepjobsDir(@"E:\\PFEDP\pfeSmbHFq_HansiKeepjobs", @"E:\\PFEDP\pfeSmbHFq");
-                DoMoveKeepjobsDir(@"D:\\PFEDP\pfeq_HansiKeepjobs", @"D:\\PFEDP\pfeq");
-                DoMoveKeepjobsDir(@"D:\\PFEDP\pfeSmbHFq_HansiKeepjobs", @"D:\\PFEDP\pfeSmbHFq");
-                File.Delete(checkRestoreFile);
+                // The marker stays until every move succeeded, so a failed restore is tried again.
+                bool restored = DoMoveKeepjobsDir(@"D:\\Wfm\jobs_HansiKeepjobs", @"D:\\Wfm\jobs");
+                restored &= DoMoveKeepjobsDir(@"D:\\Wfm\docbox_HansiKeepjobs", @"D:\\Wfm\docbox");
+                restored &= DoMoveKeepjobsDir(@"D:\\0_HansiKeepjobs", @"D:\\0");
+                restored &= DoMoveKeepjobsDir(@"E:\\PFEDP\pfeq_HansiKeepjobs", @"E:\\PFEDP\pfeq");
+                restored &= DoMoveKeepjobsDir(@"E:\\PFEDP\pfeSmbHFq_HansiKeepjobs", @"E:\\PFEDP\pfeSmbHFq");
+                restored &= DoMoveKeepjobsDir(@"D:\\PFEDP\pfeq_HansiKeepjobs", @"D:\\PFEDP\pfeq");
+                restored &= DoMoveKeepjobsDir(@"D:\\PFEDP\pfeSmbHFq_HansiKeepjobs", @"D:\\PFEDP\pfeSmbHFq");
+                if (restored)
+                    File.Delete(checkRestoreFile);
             }
         }
 
-        private void DoMoveKeepjobsDir(string sourceDir, string destinationDir)
+        private bool DoMoveKeepjobsDir(string sourceDir, string destinationDir)
         {
             try
             {
@@ -68,7 +70,9 @@ namespace Ixvera.Stushd.InstallService
             catch (Exception ex)
             {
                 Ixvera.Proglibs.Dus.Dus.Trace1("DoMoveJobDir " + sourceDir + " threw an exception: " + ex);
+                return false;
             }
+            return true;
         }
 
         private void DoDeleteDir(string path)

@@ -31,5 +31,26 @@ namespace Ixvera.Stushd.InstallService.Tests
             Assert.False(Directory.Exists(@"D:\Wfm\jobs_HansiKeepjobs"));
             Assert.False(File.Exists(RestoreMarker));
         }
+
+        [Fact]
+        public void FailedRestoreKeepsTheMarkerAndTheSavedJobs()
+        {
+            WriteFile(@"D:\Wfm\jobs\job1.pdf", "1");
+            ObsoleteKeepJobs keepJobs = new ObsoleteKeepJobs();
+            keepJobs.DoSaveKeepjobsDirs();
+            // A file where the jobs folder goes makes the move back fail.
+            Directory.Delete(@"D:\Wfm\jobs");
+            WriteFile(@"D:\Wfm\jobs", "in the way");
+            WriteFile(RestoreMarker);
+
+            keepJobs.DoRestoreKeepjobsDirsIfRequired();
+            Assert.True(File.Exists(RestoreMarker));
+            Assert.True(File.Exists(@"D:\Wfm\jobs_HansiKeepjobs\job1.pdf"));
+
+            File.Delete(@"D:\Wfm\jobs");
+            keepJobs.DoRestoreKeepjobsDirsIfRequired();
+            Assert.True(File.Exists(@"D:\Wfm\jobs\job1.pdf"));
+            Assert.False(File.Exists(RestoreMarker));
+        }
     }
 }
