@@ -146,6 +146,10 @@ namespace Ixvera.Stushd.InstallService
             catch (Exception)
             {
             }
+            finally
+            {
+                pingSender.Dispose();
+            }
 
             return result;
         }

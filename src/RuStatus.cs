@@ -149,8 +149,8 @@ namespace Ixvera.Stushd.InstallService
                         Directory.CreateDirectory(ruStatusDirRemote);
                     }
                     
-                    // Matching is by substring, so an ident that is part of another unit's ident
-                    // also deletes that unit's files.
+                    // Only this unit's files, whose ident stands between "_#_" and "_@_", are
+                    // deleted.
                     ClearFilesInDir(ruStatusDirRemote, ruIdent);
 
                     DeviceSynchronisation devSync = new DeviceSynchronisation();
@@ -298,15 +298,15 @@ namespace Ixvera.Stushd.InstallService
         }
 
         /// <summary>
-        /// Deletes every file whose name contains fileIdent anywhere, not only after "_#_". Other
-        /// files are logged and left.
+        /// Deletes every file whose name holds fileIdent between "_#_" and "_@_". Other files are
+        /// logged and left.
         /// </summary>
         private void ClearFilesInDir(String dirName, String fileIdent)
         {
             DirectoryInfo di = new DirectoryInfo(dirName);
             foreach (FileInfo fi in di.GetFiles())
             {
-                if (fi.Name.Contains(fileIdent))
+                if (fi.Name.Contains(MRuIdentPrefix + fileIdent + MEventNamePrefix))
                 {
                     Dus.Trace1("ClearFilesInDir delete: " + fi.FullName);
                     FileDeleteWithRetry(fi.FullName);

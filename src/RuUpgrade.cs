@@ -335,6 +335,8 @@ namespace Ixvera.Stushd.InstallService
             catch (Exception exp)
             {
                 Dus.Trace1("DoVorRUpgrade throw an exception: " + exp);
+                changeNeeded = false;
+                GetRuStatusFeedbackInstance().WriteRuStatusFeedbackEvent(RuStatus.RuStatusEvent.UpgradeFailed, "");
             }
             return changeNeeded;
         }
@@ -467,6 +469,8 @@ namespace Ixvera.Stushd.InstallService
             catch (Exception exp)
             {
                 Dus.Trace1("DoLorPUpgrade throw an exception: " + exp);
+                syncNeeded = false;
+                GetRuStatusFeedbackInstance().WriteRuStatusFeedbackEvent(RuStatus.RuStatusEvent.UpgradeFailed, "");
             }
             return syncNeeded;
         }

@@ -314,19 +314,21 @@ namespace Ixvera.Stushd.InstallService
         /// </summary>
         public static Win32LogicalDisk Get(string driveLetter)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                "Select * From Win32_LogicalDisk Where DeviceId = '" + WmiInterface.EscapeWqlString(driveLetter.TrimEnd('\\')) + "'");
-            ManagementObjectCollection collection = searcher.Get();
-            Win32LogicalDisk disk = new Win32LogicalDisk();
-            foreach (ManagementObject val in collection)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                "Select * From Win32_LogicalDisk Where DeviceId = '" + WmiInterface.EscapeWqlString(driveLetter.TrimEnd('\\')) + "'"))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                var d = (ManagementObject)val;
-
-                foreach (FieldInfo info in typeof(Win32LogicalDisk).GetFields())
+                Win32LogicalDisk disk = new Win32LogicalDisk();
+                foreach (ManagementObject val in collection)
                 {
-                    info.SetValue(disk, ConvertField.ConvertValue(d[info.Name], info.FieldType));
+                    var d = (ManagementObject)val;
+
+                    foreach (FieldInfo info in typeof(Win32LogicalDisk).GetFields())
+                    {
+                        info.SetValue(disk, ConvertField.ConvertValue(d[info.Name], info.FieldType));
+                    }
+                    return disk;
                 }
-                return disk;
             }
 
             return null;
@@ -358,28 +360,31 @@ namespace Ixvera.Stushd.InstallService
         /// </summary>
         public static Win32UsbControllerDevice GetList(string pnpDeviceId)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_USBControllerDevice");
-            foreach (ManagementObject val in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * From Win32_USBControllerDevice"))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                var device = new Win32UsbControllerDevice();
-                foreach (FieldInfo info in typeof(Win32UsbControllerDevice).GetFields())
+                foreach (ManagementObject val in collection)
                 {
-                    // Controller and Entity are not WMI properties of the association, and reading
-                    // them by name would throw, so they are skipped here and set below.
-                    if (info.Name == "Controller" || info.Name == "Entity") continue;
-                    info.SetValue(device, ConvertField.ConvertValue(val[info.Name], info.FieldType));
-                }
-                // Dependent and Antecedent hold WMI object paths ending in DeviceID="..."; taking
-                // the text after the first '=' and dropping the quotes leaves the id, with
-                // backslashes still doubled as in the path.
-                string deviceId = device.Dependent.Split('=')[1].Replace("\"", "");
-                string controller = device.Antecedent.Split('=')[1].Replace("\"", "");
+                    var device = new Win32UsbControllerDevice();
+                    foreach (FieldInfo info in typeof(Win32UsbControllerDevice).GetFields())
+                    {
+                        // Controller and Entity are not WMI properties of the association, and reading
+                        // them by name would throw, so they are skipped here and set below.
+                        if (info.Name == "Controller" || info.Name == "Entity") continue;
+                        info.SetValue(device, ConvertField.ConvertValue(val[info.Name], info.FieldType));
+                    }
+                    // Dependent and Antecedent hold WMI object paths ending in DeviceID="..."; taking
+                    // the text after the first '=' and dropping the quotes leaves the id, with
+                    // backslashes still doubled as in the path.
+                    string deviceId = device.Dependent.Split('=')[1].Replace("\"", "");
+                    string controller = device.Antecedent.Split('=')[1].Replace("\"", "");
 
-                device.Entity = Win32PnpEntity.Get(deviceId);
-                device.Controller = Win32UsbController.Get(controller);
+                    device.Entity = Win32PnpEntity.Get(deviceId);
+                    device.Controller = Win32UsbController.Get(controller);
 
-                if (device.Entity.PnpDeviceId == pnpDeviceId) {
-                    return device;
+                    if (device.Entity.PnpDeviceId == pnpDeviceId) {
+                        return device;
+                    }
                 }
             }
             return null;
@@ -422,24 +427,26 @@ namespace Ixvera.Stushd.InstallService
         /// they are in the ids GetList takes from object paths. Returns the first match, or null.
         /// </summary>
         public static Win32PnpEntity Get(string deviceId) {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                $"Select * From Win32_PnpEntity Where DeviceId = '{deviceId.Replace("'", "\\'")}' ");
-            ManagementObjectCollection collection = searcher.Get();
-            Win32PnpEntity entity = new Win32PnpEntity();
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                $"Select * From Win32_PnpEntity Where DeviceId = '{deviceId.Replace("'", "\\'")}' "))
+            using (ManagementObjectCollection collection = searcher.Get())
+            {
+                Win32PnpEntity entity = new Win32PnpEntity();
 
-            foreach (ManagementObject val in collection) {
-                var d = (ManagementObject)val;
+                foreach (ManagementObject val in collection) {
+                    var d = (ManagementObject)val;
 
-                foreach (FieldInfo info in typeof(Win32PnpEntity).GetFields())
-                {
-                    if (info.Name == "CompatibleID" || info.Name == "HardwareID")
+                    foreach (FieldInfo info in typeof(Win32PnpEntity).GetFields())
                     {
-                        continue;
-                    }
+                        if (info.Name == "CompatibleId" || info.Name == "HardwareId")
+                        {
+                            continue;
+                        }
 
-                    info.SetValue(entity, ConvertField.ConvertValue(d[info.Name], info.FieldType));
+                        info.SetValue(entity, ConvertField.ConvertValue(d[info.Name], info.FieldType));
+                    }
+                    return entity;
                 }
-                return entity;
             }
             return null;
         }
@@ -477,15 +484,18 @@ namespace Ixvera.Stushd.InstallService
         /// </summary>
         public static Win32UsbController Get(string deviceId)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(
-                $"Select * From Win32_USBController Where DeviceId = '{deviceId.Replace("'", "\\'")}' ");
-            foreach (ManagementObject val in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
+                $"Select * From Win32_USBController Where DeviceId = '{deviceId.Replace("'", "\\'")}' "))
+            using (ManagementObjectCollection collection = searcher.Get())
             {
-                var controller = new Win32UsbController();
-                foreach (FieldInfo info in typeof(Win32UsbController).GetFields()) {
-                    info.SetValue(controller, ConvertField.ConvertValue(val[info.Name], info.FieldType));
+                foreach (ManagementObject val in collection)
+                {
+                    var controller = new Win32UsbController();
+                    foreach (FieldInfo info in typeof(Win32UsbController).GetFields()) {
+                        info.SetValue(controller, ConvertField.ConvertValue(val[info.Name], info.FieldType));
+                    }
+                    return controller;
                 }
-                return controller;
             }
             return null;
         }
