@@ -2,79 +2,14 @@
  * Checks a file's signature through WinVerifyTrust in Wintrust.dll. The private
  * WinVerifyTrust(string) builds a WINTRUST_FILE_INFO for the path and copies the action GUID and a
  * WINTRUST_DATA into unmanaged memory owned by UnmanagedPointer. It then calls the native function
- * and frees everything when its using blocks end. IsTrusted maps the native status to a bool, and
- * the enums name the native flag and choice values.
+ * and frees everything when its using blocks end. IsTrusted maps the native status to a bool;
+ * TrustEnums.cs names the native flag and choice values.
  */
 using System;
 using System.Runtime.InteropServices;
 
-namespace Ixvera.Stushd.InstallService.src
+namespace Ixvera.Stushd.InstallService
 {
-
-    internal enum StateAction
-    {
-        Ignore = 0,
-        Verify = 1,
-        Close  = 2,
-        AutoCache = 3,
-        AutoCacheFlush = 4
-    }
-	
-    /// <summary>
-    /// Values count up from File = 1, so Catalog through Cert are 2 to 5.
-    /// </summary>
-    internal enum UnionChoice
-    {
-        File = 1,
-        Catalog,
-        Blob,
-        Signer,
-        Cert
-    }
-	
-    internal enum UIContext
-    {
-        Execute = 0,
-        Install = 1
-    }
-	
-    /// <summary>
-    /// Each value is a single bit, so flags can be combined with |.
-    /// </summary>
-    internal enum TrustProviderFlags
-    {
-        UseIE4Trust            = 1,
-        NoIE4Chain             = 2,
-        NoPolicyUsage          = 4,
-        RevocationCheckNone    = 16,
-        RevocationCheckEndCert = 32,
-        RevocationCheckChain   = 64,
-        RecovationCheckChainExcludeRoot = 128,
-        Safer                  = 256,
-        HashOnly               = 512,
-        UseDefaultOSVerCheck   = 1024,
-        LifetimeSigning        = 2048
-    }
-	
-    internal enum UiChoice
-    {
-        All = 1,
-        NoUI,
-        NoBad,
-        NoGood
-    }
-	
-    internal enum RevocationCheckFlags
-    {
-        None = 0,
-        WholeChain
-    }
-	
-    internal enum AllocMethod
-    {
-        HGlobal, CoTaskMem
-    }
-
     /// <summary>
     /// Structs default to sequential layout, so marshalling copies these fields in declared order;
     /// the order must not change.
@@ -136,7 +71,7 @@ namespace Ixvera.Stushd.InstallService.src
         public IntPtr               hWVTStateData;
         public IntPtr               pwszURLReference;
         public TrustProviderFlags   dwProvFlags;
-        public UIContext            dwUIContext;
+        public UiContext            dwUIContext;
 
         public WINTRUST_DATA(WINTRUST_FILE_INFO fileInfo)
         {
@@ -145,66 +80,17 @@ namespace Ixvera.Stushd.InstallService.src
             Marshal.StructureToPtr(fileInfo, pFile, false);
             pPolicyCallbackData = IntPtr.Zero;
             pSIPClientData      = IntPtr.Zero;
-            dwUIChoice          = UiChoice.NoUI;
+            dwUIChoice          = UiChoice.NoUi;
             fdwRevocationChecks = RevocationCheckFlags.None;
             dwUnionChoice       = UnionChoice.File;
             dwStateAction       = StateAction.Ignore;
             hWVTStateData       = IntPtr.Zero;
             pwszURLReference    = IntPtr.Zero;
             dwProvFlags         = TrustProviderFlags.RevocationCheckNone;
-            dwUIContext         = UIContext.Execute;
+            dwUIContext         = UiContext.Execute;
         }
     }
 	
-    /// <summary>
-    /// Owns one unmanaged block and frees it with the method it was allocated with; the finalizer
-    /// frees it if Dispose is never called.
-    /// </summary>
-    internal sealed class UnmanagedPointer : IDisposable
-    {
-        private IntPtr m_ptr;
-        private AllocMethod m_meth;
-
-        internal UnmanagedPointer(IntPtr ptr, AllocMethod method)
-        {
-            m_meth = method;
-            m_ptr  = ptr;
-        }
-        ~UnmanagedPointer()
-        {
-            Dispose(false);
-        }
-
-        private void Dispose(bool disposing)
-        {
-            if (m_ptr != IntPtr.Zero)
-            {
-                if (m_meth == AllocMethod.HGlobal)
-                    Marshal.FreeHGlobal(m_ptr);
-                else if (m_meth == AllocMethod.CoTaskMem)
-                    Marshal.FreeCoTaskMem(m_ptr);
-                // Zeroing the pointer turns a second Dispose, or the finalizer after Dispose, into
-                // a no-op.
-                m_ptr = IntPtr.Zero;
-            }
-            if (disposing)
-                GC.SuppressFinalize(this);
-        }
-        public void Dispose()
-        {
-            Dispose(true);
-        }
-        /// <summary>
-        /// Hands out the raw pointer without transferring ownership; after Dispose the pointer is
-        /// zero.
-        /// </summary>
-        public static implicit operator IntPtr(UnmanagedPointer ptr)
-        {
-            return ptr.m_ptr;
-        }
-    }
-	
-
     internal static class AuthenticodeTools
     {
         [DllImport("Wintrust.dll", PreserveSig = true, SetLastError = false)]
@@ -228,15 +114,13 @@ namespace Ixvera.Stushd.InstallService.src
             using (UnmanagedPointer wvtDataPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
             {
                 WINTRUST_DATA wvtData = new WINTRUST_DATA(fileInfo);
-                IntPtr pGuid = (IntPtr)guidPtr;
-                IntPtr pWVTData = (IntPtr)wvtDataPtr;
-                Marshal.StructureToPtr(wintrust_action_generic_verify_v2, pGuid, true);
-                Marshal.StructureToPtr(wvtData, pWVTData, true);
+                Marshal.StructureToPtr(wintrust_action_generic_verify_v2, guidPtr, true);
+                Marshal.StructureToPtr(wvtData, wvtDataPtr, true);
 
                 result = WinVerifyTrust(
                     IntPtr.Zero, 
-                    pGuid,           
-                    pWVTData);
+                    guidPtr,           
+                    wvtDataPtr);
             }
 
             return result;

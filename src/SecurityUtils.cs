@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Ixvera.Stushd.InstallService.src;
 
 namespace Ixvera.Stushd.InstallService
 {

@@ -1,7 +1,6 @@
 /*
- * Names the WinTrust flag and choice values, with every member numbered explicitly to match the
- * copies in the nested src namespace. Code inside Ixvera.Stushd.InstallService.src binds to its
- * own copies first, so changing a value here doesn't affect AuthenticodeTools.
+ * Names the WinTrust flag and choice values that AuthenticodeTools passes to WinVerifyTrust, with
+ * every member numbered explicitly.
  */
 namespace Ixvera.Stushd.InstallService
 {
@@ -34,7 +33,7 @@ namespace Ixvera.Stushd.InstallService
         RevocationCheckNone = 16,
         RevocationCheckEndCert = 32,
         RevocationCheckChain = 64,
-        RecovationCheckChainExcludeRoot = 128,
+        RevocationCheckChainExcludeRoot = 128,
         Safer = 256,
         HashOnly = 512,
         UseDefaultOsVerCheck = 1024,

@@ -31,13 +31,13 @@ namespace Ixvera.Stushd.InstallService
         {
             if (_mPtr != IntPtr.Zero)
             {
-                 if (_mMeth == AllocMethod.HGlobal)
+                if (_mMeth == AllocMethod.HGlobal)
                 {
-                     Marshal.FreeHGlobal(_mPtr);
+                    Marshal.FreeHGlobal(_mPtr);
                 }
                 else if (_mMeth == AllocMethod.CoTaskMem)
                 {
-                     Marshal.FreeCoTaskMem(_mPtr);
+                    Marshal.FreeCoTaskMem(_mPtr);
                 }
                 _mPtr = IntPtr.Zero;
             }
