@@ -18,10 +18,10 @@ namespace Ixvera.Stushd.InstallService
 
         private const string MMasterInstallDirOld = @"U:\masterInstall\";
 
-        private const string MMasterInstallDir = @"D:\temp\masterInstall" + @"\";
+        private const string MMasterInstallDir = @"D:\temp\masterInstall\";
 
         private const string MUkcinstallFileName = "ukcinstall";
-        private const string MIxveraInstallDir = @"C:\ixvera\repro\installservice\upgrade"+@"\";
+        private const string MIxveraInstallDir = @"C:\ixvera\repro\installservice\upgrade\";
         private RuStatus _mWriteRuStatus;
         private readonly IClientSession _mClient;
 
@@ -43,26 +43,26 @@ namespace Ixvera.Stushd.InstallService
         /// Empties a directory tree recursively. The first exception stops the whole pass and is
         /// only traced, so part of the tree may remain.
         /// </summary>
-        private void Clean(String cn)
+        private void Clean(String dirName)
         {
-            Dus.Trace1("Emptying: " + cn);
+            Dus.Trace1("Emptying: " + dirName);
             try
             {
-                foreach (string filename in Directory.EnumerateFiles(cn)) {
+                foreach (string filename in Directory.EnumerateFiles(dirName)) {
                     File.Delete(filename);
                 }
                 
-                foreach (string dirname in Directory.EnumerateDirectories(cn))
-                    if (!(dirname.Equals(".") || dirname.Equals("..")))
+                foreach (string subDirName in Directory.EnumerateDirectories(dirName))
+                    if (!(subDirName.Equals(".") || subDirName.Equals("..")))
                     {
-                        Clean(dirname);
-                        Dus.Trace1("Deleting folder: " + dirname);
-                        Directory.Delete(dirname);
+                        Clean(subDirName);
+                        Dus.Trace1("Deleting folder: " + subDirName);
+                        Directory.Delete(subDirName);
                     }
             }
             catch (Exception e)
             {
-                Dus.Trace1("Clean: " + cn + " not completed, exception: " + e.ToString());
+                Dus.Trace1("Clean: " + dirName + " not completed, exception: " + e.ToString());
             }
         }
 
@@ -295,8 +295,7 @@ namespace Ixvera.Stushd.InstallService
 
                     //now boot from temp location
                     HansiPlastBoot hb = new HansiPlastBoot();
-                    bool yes = hb.InstallHansiplastBoot(MMasterInstallDir + "miniWEI", MMasterInstallDir + "packs");
-                    if (yes)
+                    if (hb.InstallHansiplastBoot(MMasterInstallDir + "miniWEI", MMasterInstallDir + "packs"))
                         Dus.Trace1("hansiplast boot correctly done");
                     else
                     {
@@ -489,7 +488,7 @@ namespace Ixvera.Stushd.InstallService
                 Dus.Trace1("Hansiplast Enable");
                 hc.Enable(true);
             }
-            hc.ForceHansiPlast((HansiPlastReason.ESA_VorR));
+            hc.ForceHansiPlast(HansiPlastReason.ESA_VorR);
             hc.LogHansiPlastStatus();
         }
 
@@ -497,21 +496,22 @@ namespace Ixvera.Stushd.InstallService
         {
             Dus.Trace1("ComparePatchesWithMaster");
 
-            ArrayList arrF1 = new ArrayList();
-            ArrayList arrF2 = new ArrayList();
+            ArrayList masterPatches = new ArrayList();
+            ArrayList ripUnitPatches = new ArrayList();
 
-            // If the master share can't be read, arrF1 stays partly or fully empty. The comparison
-            // then usually yields -1 or -2 and starts a resynchronisation rather than an upgrade.
+            // If the master share can't be read, masterPatches stays partly or fully empty. The
+            // comparison then usually yields -1 or -2 and starts a resynchronisation rather than
+            // an upgrade.
             try
             {
                 using (Impersonator impersonator = new Impersonator(MUpgradeUser))
                 {
                     // Both the current and upgrade listings are appended to the same list, so a
                     // name present in both directories appears twice.
-                    GetPatches(MMasterHansiPlastDrive + @"current", ref arrF1);
-                    ShowArrayList(arrF1, "masterPatches_current");
-                    GetPatches(MMasterHansiPlastDrive + @"upgrade", ref arrF1);
-                    ShowArrayList(arrF1, "masterPatches_all");
+                    GetPatches(MMasterHansiPlastDrive + @"current", ref masterPatches);
+                    ShowArrayList(masterPatches, "masterPatches_current");
+                    GetPatches(MMasterHansiPlastDrive + @"upgrade", ref masterPatches);
+                    ShowArrayList(masterPatches, "masterPatches_all");
 
                 }
             }
@@ -520,16 +520,16 @@ namespace Ixvera.Stushd.InstallService
                 Dus.Trace1("IsPatchPresentOnMaster throw an exception: " + exp);
             }
 
-            GetPatches(MDataPartitionDriveLetter + @"current", ref arrF2);
-            ShowArrayList(arrF2, "ripUnitPatches_current");
-            GetPatches(MDataPartitionDriveLetter + @"upgrade", ref arrF2);
-            ShowArrayList(arrF2, "ripUnitPatches_upgrade");
+            GetPatches(MDataPartitionDriveLetter + @"current", ref ripUnitPatches);
+            ShowArrayList(ripUnitPatches, "ripUnitPatches_current");
+            GetPatches(MDataPartitionDriveLetter + @"upgrade", ref ripUnitPatches);
+            ShowArrayList(ripUnitPatches, "ripUnitPatches_upgrade");
             
             // The result drives the branch in HdlRipUnitUpgrade: 0 means no action, 1 means copy
             // the new patches, and any other value means a full patch resynchronisation.
-            int ret = ComparePatches(arrF1, arrF2);
+            int ret = ComparePatches(masterPatches, ripUnitPatches);
             //When ret = 1  needed as return param to start lorpu
-            GetListOfNewPatches(arrF1, arrF2, newOnMaster);
+            GetListOfNewPatches(masterPatches, ripUnitPatches, newOnMaster);
 
             return ret;
         }
@@ -571,21 +571,21 @@ namespace Ixvera.Stushd.InstallService
             
             if (arrA.Count == arrB.Count)
             {
-                if (IsSubsetOf(arrA, arrB))
+                if (IsSupersetOf(arrA, arrB))
                 {
                     ret = 0;
                 }
             }
             else if (arrA.Count > arrB.Count)
             {
-                if (IsSubsetOf(arrA, arrB))
+                if (IsSupersetOf(arrA, arrB))
                 {
                     ret = 1;
                 }
             }
             else
             {
-                if (IsSubsetOf(arrB, arrA))
+                if (IsSupersetOf(arrB, arrA))
                 {
                     ret = -1;
                 }
@@ -606,10 +606,10 @@ namespace Ixvera.Stushd.InstallService
         }
 
         /// <summary>
-        /// Despite the name, this checks that every item of arrB appears in arrA. Unlike HashSet,
-        /// ArrayList.Contains is a linear scan, so the check is quadratic in the list sizes.
+        /// Checks that every item of arrB appears in arrA. Unlike HashSet, ArrayList.Contains is a
+        /// linear scan, so the check is quadratic in the list sizes.
         /// </summary>
-        private bool IsSubsetOf(ArrayList arrA, ArrayList arrB)
+        private bool IsSupersetOf(ArrayList arrA, ArrayList arrB)
         {
             //returns true when all items in B are in A
             bool ret = true;
@@ -797,12 +797,9 @@ namespace Ixvera.Stushd.InstallService
         private bool ValidatePatchesAndBst(string baseDir)
         {
             string[] dirNames = new string[3];
-            string subDir = @"\current";
-            dirNames[0] = baseDir + subDir;
-            subDir = @"\currentbst";
-            dirNames[1] = baseDir + subDir;
-            subDir = @"\upgrade";
-            dirNames[2] = baseDir + subDir;
+            dirNames[0] = baseDir + @"\current";
+            dirNames[1] = baseDir + @"\currentbst";
+            dirNames[2] = baseDir + @"\upgrade";
 
             foreach (string dirName in dirNames) 
             {
@@ -947,8 +944,7 @@ namespace Ixvera.Stushd.InstallService
 
                 Directory.CreateDirectory(destDirName);
                 Dus.Trace1(destDirName + " created");
-                bool res = CopyFiles(srcDirName, destDirName);
-                if (!res)
+                if (!CopyFiles(srcDirName, destDirName))
                 {
                     Dus.Trace1("ERR Something went wrong with copying the files.");
                     return false;
@@ -1117,7 +1113,7 @@ namespace Ixvera.Stushd.InstallService
                     DirectoryInfo dir = new DirectoryInfo(dirName);
 
                     // Get all the files at the top level.
-                    fileCNT = (dir.GetFiles().Length);
+                    fileCNT = dir.GetFiles().Length;
 
                 }
             }
