@@ -3,7 +3,7 @@
  * about its first product entry, or rewrites the file with a chosen product placed first.
  * ReadProductFile opens the file with retries, and DoRead parses it into Product values. Each
  * public query reparses the file on every call. CreateUkcInstallFile reads the same list and picks
- * the RU entry. CreateXmLfileSequence then writes that entry first and every other one after it
+ * the RU entry. CreateXmlFileSequence then writes that entry first and every other one after it
  * through WriteProductEntry, using element names that the reader recognises.
  */
 using System;
@@ -56,8 +56,8 @@ namespace Ixvera.Stushd.InstallService
         {
             Boolean isRipUnitProduct = false;
 
-            Product firstEntryotherProduct = ReadFirstEntryProductFile();
-            if (firstEntryotherProduct.Shortname == "RU")
+            Product firstEntry = ReadFirstEntryProductFile();
+            if (firstEntry.Shortname == "RU")
             {
                 isRipUnitProduct = true;
             }
@@ -70,8 +70,8 @@ namespace Ixvera.Stushd.InstallService
         public bool IsMasterProduct()
         {
             Boolean isMasterProduct = false;
-            Product firstEntryotherProduct = ReadFirstEntryProductFile();
-            if (firstEntryotherProduct.Shortname == "NIAGARA")
+            Product firstEntry = ReadFirstEntryProductFile();
+            if (firstEntry.Shortname == "NIAGARA")
             {
                 isMasterProduct = true;
             }
@@ -194,7 +194,7 @@ namespace Ixvera.Stushd.InstallService
                                             // Lowercased so that tags such as ShortName and
                                             // PRISMAsyncVersion, as written by WriteProductEntry,
                                             // match these cases.
-                                            xmlName = (reader.Name).ToLower();
+                                            xmlName = reader.Name.ToLower();
                                             switch (xmlName)
                                             {
                                                 case "product":
@@ -263,17 +263,16 @@ namespace Ixvera.Stushd.InstallService
         /// The chosen product comes first, followed by every other product whose Name differs.
         /// Exceptions are logged here and not passed on.
         /// </summary>
-        private void CreateXmLfileSequence(string ukcFilePathDest, Product productspec, IEnumerable<Product> allproducts)
+        private void CreateXmlFileSequence(string ukcFilePathDest, Product productspec, IEnumerable<Product> allproducts)
         {
             try
             {
-                string fileName = ukcFilePathDest;
-                if (File.Exists(fileName))
+                if (File.Exists(ukcFilePathDest))
                 {
-                    File.Delete(fileName);
+                    File.Delete(ukcFilePathDest);
                 }
                 // A null encoding makes the writer use UTF-8.
-                using (XmlTextWriter objXmlTextWriter = new XmlTextWriter(fileName, null))
+                using (XmlTextWriter objXmlTextWriter = new XmlTextWriter(ukcFilePathDest, null))
                 {
                     objXmlTextWriter.Formatting = Formatting.Indented;
                     objXmlTextWriter.WriteStartElement("CD");
@@ -377,7 +376,7 @@ namespace Ixvera.Stushd.InstallService
         /// a default Product with null fields is written first. When the current file can't be
         /// read, the destination is left as it is and the result is false; otherwise it is true
         /// whenever no exception reaches this method, since write errors are handled inside
-        /// CreateXmLfileSequence.
+        /// CreateXmlFileSequence.
         /// </summary>
         public bool CreateUkcInstallFile(string selectedProductString, string ukcFilePathDest)
         {
@@ -393,7 +392,7 @@ namespace Ixvera.Stushd.InstallService
                 {
                     foreach (Product product in productList)
                     {
-                        if (product.Shortname?.ToLower() == "RU".ToLower())
+                        if (product.Shortname?.ToLower() == "ru")
                         {
                             selectedProduct = product;
                         }
@@ -403,7 +402,7 @@ namespace Ixvera.Stushd.InstallService
                 {
                     return false;
                 }
-                CreateXmLfileSequence(ukcFilePathDest, selectedProduct, productList);
+                CreateXmlFileSequence(ukcFilePathDest, selectedProduct, productList);
 
                 return true;
             }
