@@ -2,7 +2,6 @@ namespace Ixvera.Stushd.InstallService
 {
     using System;
     using System.IO;
-    using System.Timers;
 
     public class ObsoleteKeepJobs
     {

@@ -15,8 +15,8 @@ namespace Ixvera.Stushd.InstallService
         internal CallbackOnCreate MOnCreateCallback;
         internal CallbackOnDelete MOnDeleteCallback;
 
-        public delegate void CallbackOnCreate(String ruIdent, String fileName);
-        public delegate void CallbackOnDelete(String ruIdent, String fileName);
+        public delegate void CallbackOnCreate(String dirName, String fileName);
+        public delegate void CallbackOnDelete(String dirName, String fileName);
 
         #region constructor
 
@@ -97,8 +97,6 @@ namespace Ixvera.Stushd.InstallService
             {
                 Dus.Trace1("OnCreate: " + e.FullPath + " " + e.Name);
                 String watchDirName = Path.GetDirectoryName(e.FullPath);
-                // The first argument is the folder path, even though the delegate names it
-                // ruIdent.
                 MOnCreateCallback(watchDirName, e.Name);
             }
             catch (Exception exc)

@@ -321,11 +321,9 @@ namespace Ixvera.Stushd.InstallService
                 Win32LogicalDisk disk = new Win32LogicalDisk();
                 foreach (ManagementObject val in collection)
                 {
-                    var d = (ManagementObject)val;
-
                     foreach (FieldInfo info in typeof(Win32LogicalDisk).GetFields())
                     {
-                        info.SetValue(disk, ConvertField.ConvertValue(d[info.Name], info.FieldType));
+                        info.SetValue(disk, ConvertField.ConvertValue(val[info.Name], info.FieldType));
                     }
                     return disk;
                 }
@@ -434,8 +432,6 @@ namespace Ixvera.Stushd.InstallService
                 Win32PnpEntity entity = new Win32PnpEntity();
 
                 foreach (ManagementObject val in collection) {
-                    var d = (ManagementObject)val;
-
                     foreach (FieldInfo info in typeof(Win32PnpEntity).GetFields())
                     {
                         if (info.Name == "CompatibleId" || info.Name == "HardwareId")
@@ -443,7 +439,7 @@ namespace Ixvera.Stushd.InstallService
                             continue;
                         }
 
-                        info.SetValue(entity, ConvertField.ConvertValue(d[info.Name], info.FieldType));
+                        info.SetValue(entity, ConvertField.ConvertValue(val[info.Name], info.FieldType));
                     }
                     return entity;
                 }
