@@ -56,9 +56,10 @@ namespace Ixvera.Stushd.InstallService
 	
     /// <summary>
     /// Fields in Win32's order. The constructor copies the file info to unmanaged memory for
-    /// pFile and asks for a file check with no UI, no revocation check and no state.
+    /// pFile and asks for a file check with no UI, no revocation check and no state; Dispose
+    /// frees that copy.
     /// </summary>
-    internal struct WINTRUST_DATA
+    internal struct WINTRUST_DATA : IDisposable
     {
         public uint                 cbStruct;
         public IntPtr               pPolicyCallbackData;
@@ -89,6 +90,12 @@ namespace Ixvera.Stushd.InstallService
             dwProvFlags         = TrustProviderFlags.RevocationCheckNone;
             dwUIContext         = UiContext.Execute;
         }
+
+        public void Dispose()
+        {
+            Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
+            Marshal.FreeHGlobal(pFile);
+        }
     }
 	
     internal static class AuthenticodeTools
@@ -112,8 +119,8 @@ namespace Ixvera.Stushd.InstallService
             using (WINTRUST_FILE_INFO fileInfo = new WINTRUST_FILE_INFO(fileName, Guid.Empty))
             using (UnmanagedPointer guidPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(Guid))), AllocMethod.HGlobal))
             using (UnmanagedPointer wvtDataPtr = new UnmanagedPointer(Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_DATA))), AllocMethod.HGlobal))
+            using (WINTRUST_DATA wvtData = new WINTRUST_DATA(fileInfo))
             {
-                WINTRUST_DATA wvtData = new WINTRUST_DATA(fileInfo);
                 Marshal.StructureToPtr(wintrust_action_generic_verify_v2, guidPtr, true);
                 Marshal.StructureToPtr(wvtData, wvtDataPtr, true);
 
